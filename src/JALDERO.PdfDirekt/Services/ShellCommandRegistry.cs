@@ -1,0 +1,7 @@
+namespace JALDERO.PdfDirekt.Services;
+
+public enum ShellCommandPlacement
+{
+    Direct,
+    Submenu,
+}
