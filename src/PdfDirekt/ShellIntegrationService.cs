@@ -116,12 +116,6 @@ public static class ShellBatchCoordinator
     }
 }
 
-public enum ShellCommandPlacement
-{
-    Submenu,
-    Primary
-}
-
 public sealed class ShellCommandLayout
 {
     public string CommandId { get; set; } = string.Empty;

@@ -32,7 +32,7 @@ namespace JALDERO.PdfDirekt
                 Line2 = Line2Box.Text,
                 Line3 = Line3Box.Text,
                 CenterText = CenterTextBox.Text,
-                Shape = Enum.TryParse<StampShape>((ShapeBox.SelectedItem as ComboBoxItem)?.Tag?.ToString(), out var shape) ? shape : StampShape.Circle,
+                Shape = Enum.TryParse<StampShape>((ShapeBox.SelectedItem as ComboBoxItem)?.Tag?.ToString(), out var shape) ? shape : StampShape.Round,
                 InkColor = Enum.TryParse<StampInkColor>((InkBox.SelectedItem as ComboBoxItem)?.Tag?.ToString(), out var ink) ? ink : StampInkColor.Blue
             };
         }
