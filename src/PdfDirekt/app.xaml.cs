@@ -10,6 +10,7 @@ namespace JALDERO.PdfDirekt
     {
         protected override void OnStartup(StartupEventArgs e)
         {
+            PdfSharp.Fonts.GlobalFontSettings.UseWindowsFontsUnderWindows = true;
             ThemeService.ApplyCurrentWindowsTheme(this);
             base.OnStartup(e);
             ShellSettingsService.EnsureDefaultFile();
