@@ -7,10 +7,14 @@ public static class ProductConfig
     public const string ProductName = "JALDERO PDF Direkt";
     public const string Publisher = "TORDAREX LABS";
     public const string Version = "3.7.1";
-    public const string LicenseRetrieveUrl = "https://vendor.example/api/licensecenter/v1/retrieve.php";
-    public const string LicenseStatusUrl = "https://vendor.example/api/licensecenter/v1/status.php";
-    public const string PricingUrl = "https://vendor.example/api/products/v1/pdfdirekt/pricing.php";
-    public const string ReleaseUrlTemplate = "https://vendor.example/api/releases/pdfdirekt/latest?current={0}";
+    public static string LicenseRetrieveUrl => ServiceUrl("https://vendor.example/api/licensecenter/v1/retrieve.php");
+    public static string LicenseStatusUrl => ServiceUrl("https://vendor.example/api/licensecenter/v1/status.php");
+    public static string PricingUrl => ServiceUrl("https://vendor.example/api/products/v1/pdfdirekt/pricing.php");
+    public static string ReleaseUrlTemplate => ServiceUrl("https://vendor.example/api/releases/pdfdirekt/latest?current={0}");
+    // PDFDIREKT_SERVICE_URL (z. B. http://127.0.0.1:8765) ersetzt den Ursprung der Hersteller-Dienste.
+    private static string ServiceUrl(string url) =>
+        Environment.GetEnvironmentVariable("PDFDIREKT_SERVICE_URL") is { Length: > 0 } origin ? origin.TrimEnd('/') + url["https://vendor.example".Length..] : url;
+
     public const int TrialDays = 14;
     public const int OfflineGraceDays = 7;
     public const long MaxUpdateBytes = 512L * 1024 * 1024;

@@ -72,7 +72,7 @@ public sealed class LicenseService
 
         try
         {
-            using var response = await Http.PostAsync("https://brightmoor.example/api/licensecenter/v1/retrieve.php", content, cancellationToken);
+            using var response = await Http.PostAsync(ProductConfig.LicenseRetrieveUrl, content, cancellationToken);
             var body = await response.Content.ReadAsStringAsync(cancellationToken);
             if (!response.IsSuccessStatusCode)
                 return (false, $"LicenseCenter antwortet mit HTTP {(int)response.StatusCode}.");
@@ -116,7 +116,7 @@ public sealed class LicenseService
 
         try
         {
-            using var response = await Http.PostAsync("https://brightmoor.example/api/licensecenter/v1/status.php", content, cancellationToken);
+            using var response = await Http.PostAsync(ProductConfig.LicenseStatusUrl, content, cancellationToken);
             var body = await response.Content.ReadAsStringAsync(cancellationToken);
             if (!response.IsSuccessStatusCode)
                 return (false, $"LicenseCenter antwortet mit HTTP {(int)response.StatusCode}.");
