@@ -80,6 +80,21 @@ public class ShellActionTests
     }
 
     [Fact]
+    public void ExplorerMenuDefaultsFollowTheCatalogAndEachCommandCanBeSwitched()
+    {
+        var settings = ShellSettingsService.CreateDefaults();
+
+        Assert.Equal(ShellSettingsService.CommandCatalog.Select(c => (c.Id, c.DefaultOrder, c.DefaultPlacement)),
+            settings.CommandLayout.Select(l => (l.CommandId, l.Order, l.Placement)));
+        foreach (var command in ShellSettingsService.CommandCatalog)
+        {
+            Assert.Equal(command.DefaultEnabled, ShellSettingsService.GetEnabled(settings, command.Id));
+            ShellSettingsService.SetEnabled(settings, command.Id, !command.DefaultEnabled);
+            Assert.Equal(!command.DefaultEnabled, ShellSettingsService.GetEnabled(settings, command.Id));
+        }
+    }
+
+    [Fact]
     public void ReadSourceRefusesMissingAndNonPdfFiles()
     {
         var folder = NewFolder();
