@@ -275,14 +275,14 @@ namespace JALDERO.PdfDirekt
                 return;
             }
             _contentPage = page;
-            RefreshContent();
+            RefreshContent(page);
         }
 
-        private void RefreshContent()
+        private void RefreshContent(PdfPageItem page)
         {
             try
             {
-                ContentList.ItemsSource = _contentPage is null ? null : _content.AnalyzePage(_contentPage.SourcePath, _contentPage.SourcePageIndex);
+                ContentList.ItemsSource = _content.AnalyzePage(page.SourcePath, page.SourcePageIndex);
             }
             catch (Exception ex)
             {
@@ -334,7 +334,7 @@ namespace JALDERO.PdfDirekt
             {
                 ShowError(ex.Message);
             }
-            RefreshContent();
+            RefreshContent(_contentPage);
         }
 
         private bool ContentEditorAvailable()
