@@ -83,7 +83,7 @@ public sealed class PdfDocumentService
         using var doc = new PdfDocument();
         doc.Info.Creator = "JALDERO PDF Direkt";
         doc.Info.Title = Path.GetFileNameWithoutExtension(imagePath);
-        using var image = XImage.FromFile(imagePath);
+        using var image = LoadImage(imagePath);
         var width = image.PointWidth;
         var height = image.PointHeight;
         if (!double.IsFinite(width) || width <= 0 || !double.IsFinite(height) || height <= 0)
@@ -189,7 +189,7 @@ public sealed class PdfDocumentService
                 var preparedImagePath = PrepareRasterForOriginalPageRotation(imagePath, original.Rotate);
                 try
                 {
-                    using var image = XImage.FromFile(preparedImagePath);
+                    using var image = LoadImage(preparedImagePath);
                     using var gfx = XGraphics.FromPdfPage(replacement);
                     gfx.DrawImage(image, 0, 0, replacement.Width.Point, replacement.Height.Point);
                 }
@@ -205,6 +205,26 @@ public sealed class PdfDocumentService
         }
 
         ReplaceFileWithRetry(temporary, fullSource);
+    }
+
+    // PDFsharp (Core) liest nur JPG, PNG und einfache BMP. TIFF und 32-Bit-BMP werden deshalb mit den WPF-Decodern gelesen und als PNG übergeben.
+    private static XImage LoadImage(string imagePath)
+    {
+        try { return XImage.FromFile(imagePath); }
+        catch (InvalidOperationException) { return XImage.FromStream(DecodeFirstFrameAsPng(imagePath)); }
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static MemoryStream DecodeFirstFrameAsPng(string imagePath)
+    {
+        var decoder = System.Windows.Media.Imaging.BitmapDecoder.Create(new Uri(Path.GetFullPath(imagePath), UriKind.Absolute),
+            System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
+        var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+        encoder.Frames.Add(decoder.Frames[0]);
+        var png = new MemoryStream();
+        encoder.Save(png);
+        png.Position = 0;
+        return png;
     }
 
     private static string PrepareRasterForOriginalPageRotation(string imagePath, int pageRotation)
@@ -307,7 +327,7 @@ public sealed class PdfDocumentService
                         }
                         break;
                     case PdfImageOverlay i when File.Exists(i.ImagePath):
-                        using (var image = XImage.FromFile(i.ImagePath))
+                        using (var image = LoadImage(i.ImagePath))
                         {
                             // Signatur, Initialen und Stempel werden mit erhaltenem Seitenverhältnis zentriert eingepasst.
                             if (string.Equals(i.AssetKind, "Stempel", StringComparison.OrdinalIgnoreCase)
