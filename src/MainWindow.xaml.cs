@@ -235,7 +235,30 @@ namespace JALDERO.PdfDirekt
             PagesList.Items.Refresh();
         }
 
-        private void AddOverlay(Func<PdfOverlayBase> create)
+        private void AddDrawing_Click(object sender, RoutedEventArgs e)
+        {
+            if (DrawingCanvas.Strokes.Count == 0)
+            {
+                ShowInfo("Bitte zuerst etwas zeichnen.");
+                return;
+            }
+            var surfaceWidth = Math.Max(1, DrawingCanvas.ActualWidth);
+            var surfaceHeight = Math.Max(1, DrawingCanvas.ActualHeight);
+            var color = ReadChoice(TextColorBox, PdfTextColor.Black);
+            // Alle Striche teilen einen Rahmen, der auf der Seite das Seitenverhältnis der Zeichenfläche behält.
+            AddOverlays(page => DrawingCanvas.Strokes.Select(stroke =>
+            {
+                var ink = new PdfInkOverlay { Color = color, Width = 0.3, Height = 0.3 * surfaceHeight / surfaceWidth * page.PageWidthPoints / page.PageHeightPoints };
+                ink.Points.AddRange(stroke.StylusPoints.Select(p => new System.Drawing.PointF((float)Math.Clamp(p.X / surfaceWidth, 0, 1), (float)Math.Clamp(p.Y / surfaceHeight, 0, 1))));
+                return (PdfOverlayBase)ink;
+            }).ToList());
+        }
+
+        private void ClearDrawing_Click(object sender, RoutedEventArgs e) => DrawingCanvas.Strokes.Clear();
+
+        private void AddOverlay(Func<PdfOverlayBase> create) => AddOverlays(_ => new[] { create() });
+
+        private void AddOverlays(Func<PdfPageItem, IReadOnlyList<PdfOverlayBase>> create)
         {
             var selected = SelectedPages();
             if (selected.Count == 0)
@@ -248,20 +271,22 @@ namespace JALDERO.PdfDirekt
             var placement = ReadChoice(PlacementBox, PdfTextPlacement.BottomRight);
             foreach (var page in selected)
             {
-                var overlay = create();
-                overlay.X = placement switch
+                foreach (var overlay in create(page))
                 {
-                    PdfTextPlacement.TopLeft or PdfTextPlacement.BottomLeft => margin,
-                    PdfTextPlacement.TopRight or PdfTextPlacement.BottomRight => 1 - margin - overlay.Width,
-                    _ => (1 - overlay.Width) / 2
-                };
-                overlay.Y = placement switch
-                {
-                    PdfTextPlacement.TopLeft or PdfTextPlacement.TopCenter or PdfTextPlacement.TopRight => margin,
-                    PdfTextPlacement.Center => (1 - overlay.Height) / 2,
-                    _ => 1 - margin - overlay.Height
-                };
-                page.Overlays.Add(overlay);
+                    overlay.X = placement switch
+                    {
+                        PdfTextPlacement.TopLeft or PdfTextPlacement.BottomLeft => margin,
+                        PdfTextPlacement.TopRight or PdfTextPlacement.BottomRight => 1 - margin - overlay.Width,
+                        _ => (1 - overlay.Width) / 2
+                    };
+                    overlay.Y = placement switch
+                    {
+                        PdfTextPlacement.TopLeft or PdfTextPlacement.TopCenter or PdfTextPlacement.TopRight => margin,
+                        PdfTextPlacement.Center => (1 - overlay.Height) / 2,
+                        _ => 1 - margin - overlay.Height
+                    };
+                    page.Overlays.Add(overlay);
+                }
             }
             PagesList.Items.Refresh();
         }

@@ -53,6 +53,9 @@ public class EditorTests
         page.Overlays.Add(new PdfTextOverlay { Text = "Freigegeben", Color = PdfTextColor.Red, X = 0.1, Y = 0.1, Width = 0.6, Height = 0.1 });
         page.Overlays.Add(new PdfShapeOverlay { ShapeKind = PdfShapeKind.Arrow, X = 0.1, Y = 0.4, Width = 0.5, Height = 0.05 });
         page.Overlays.Add(new PdfImageOverlay { ImagePath = CreateBmp(folder, "Stempel.bmp", 60, 20), AssetKind = "Stempel", X = 0.5, Y = 0.7, Width = 0.3, Height = 0.2 });
+        var ink = new PdfInkOverlay { X = 0.1, Y = 0.8, Width = 0.3, Height = 0.1 };
+        ink.Points.AddRange([new(0, 0), new(1, 1), new(0.5f, 0)]);
+        page.Overlays.Add(ink);
         var output = Path.Combine(folder, "Brief_bearbeitet.pdf");
 
         _pdf.SavePages([page], output);
@@ -62,6 +65,8 @@ public class EditorTests
         Assert.Contains(objects, o => o.Kind == PdfNativeContentKind.Path);
         var stamp = Assert.Single(objects, o => o.Kind == PdfNativeContentKind.Image);
         Assert.InRange(stamp.Left, 150 - 1, 240 + 1);
+        // The ink box spans x 30…120 and, counted from the bottom, y 40…80 of the 300 × 400 page: two lines in it, widened by the pen.
+        Assert.Equal(2, objects.Count(o => o.Kind == PdfNativeContentKind.Path && o.Left >= 27 && o.Right <= 123 && o.Bottom >= 37 && o.Top <= 83));
     }
 
     [Fact]
