@@ -21,7 +21,7 @@ public sealed class StampImageGenerator
         // Für starke Stempelabdrücke muss die Vorlage deutlich größer sein als das finale PDF-Objekt.
         var width = round ? 1400 : 2200;
         var height = round ? 1400 : 760;
-        var dpi = 300.0;
+        var dpi = 96.0;
 
         var drawing = new DrawingVisual();
         using (var dc = drawing.RenderOpen())
@@ -84,7 +84,7 @@ public sealed class StampImageGenerator
         if (!string.IsNullOrWhiteSpace(d.CenterText))
         {
             dc.DrawLine(new Pen(ink, 5), new Point(285, 690), new Point(width - 285, 690));
-            DrawCenteredText(dc, Clean(d.CenterText), 78, FontWeights.Bold, ink, width, 610, 120);
+            DrawCenteredText(dc, Clean(d.CenterText), 78, FontWeights.Bold, ink, width, 715, 120);
             dc.DrawLine(new Pen(ink, 5), new Point(285, 830), new Point(width - 285, 830));
         }
 
