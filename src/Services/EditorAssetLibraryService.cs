@@ -37,7 +37,7 @@ namespace JALDERO.PdfDirekt.Services
             if (asset.IsBuiltIn) return; var custom = LoadCustom().Where(a=>!string.Equals(a.Id,asset.Id,StringComparison.OrdinalIgnoreCase)).ToList(); SaveCustom(custom);
             try { if (!string.IsNullOrWhiteSpace(asset.FilePath) && File.Exists(asset.FilePath)) File.Delete(asset.FilePath); } catch { }
         }
-        private List<EditorAsset> LoadCustom() { if (!File.Exists(_indexPath)) return new(); try { return JsonSerializer.Deserialize<List<EditorAsset>>(File.ReadAllText(_indexPath), _jsonOptions) ?? new(); } catch { return new(); } }
+        private List<EditorAsset> LoadCustom() { if (!File.Exists(_indexPath)) return new(); try { return JsonSerializer.Deserialize<List<EditorAsset>>(File.ReadAllText(_indexPath), _jsonOptions) ?? new(); } catch (Exception ex) { throw new InvalidDataException("Die Vorlagenbibliothek konnte nicht gelesen werden und wird nicht überschrieben: " + ex.Message, ex); } }
         private void SaveCustom(IEnumerable<EditorAsset> assets) { Directory.CreateDirectory(_root); var custom = assets.Where(a=>!a.IsBuiltIn).ToList(); File.WriteAllText(_indexPath, JsonSerializer.Serialize(custom, _jsonOptions)); }
         private static IEnumerable<EditorAsset> BuiltInStamps()
         {

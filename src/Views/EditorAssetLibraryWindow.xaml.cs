@@ -53,6 +53,10 @@ namespace JALDERO.PdfDirekt
                 _service.ImportImage(window.GeneratedFilePath, window.AssetName, EditorAssetKind.Stamp);
                 Reload();
             }
+            catch (Exception ex)
+            {
+                ShowError(ex);
+            }
             finally
             {
                 try { if (File.Exists(window.GeneratedFilePath)) File.Delete(window.GeneratedFilePath); } catch { }
@@ -69,6 +73,10 @@ namespace JALDERO.PdfDirekt
             {
                 _service.ImportImage(editor.SavedFilePath, Path.GetFileNameWithoutExtension(selected) + " freigestellt", EditorAssetKind.Stamp);
                 Reload();
+            }
+            catch (Exception ex)
+            {
+                ShowError(ex);
             }
             finally
             {
@@ -91,6 +99,10 @@ namespace JALDERO.PdfDirekt
                 _service.ReplaceImage(selected, editor.SavedFilePath);
                 Reload();
             }
+            catch (Exception ex)
+            {
+                ShowError(ex);
+            }
             finally
             {
                 try { if (File.Exists(editor.SavedFilePath)) File.Delete(editor.SavedFilePath); } catch { }
@@ -101,7 +113,8 @@ namespace JALDERO.PdfDirekt
         {
             var selected = ChooseImage("Eigenen Stempel importieren");
             if (selected == null) return;
-            _service.ImportImage(selected, Path.GetFileNameWithoutExtension(selected), EditorAssetKind.Stamp);
+            try { _service.ImportImage(selected, Path.GetFileNameWithoutExtension(selected), EditorAssetKind.Stamp); }
+            catch (Exception ex) { ShowError(ex); }
             Reload();
         }
 
@@ -109,7 +122,8 @@ namespace JALDERO.PdfDirekt
         {
             var selected = ChooseImage("Unterschrift importieren");
             if (selected == null) return;
-            _service.ImportImage(selected, Path.GetFileNameWithoutExtension(selected), EditorAssetKind.Signature);
+            try { _service.ImportImage(selected, Path.GetFileNameWithoutExtension(selected), EditorAssetKind.Signature); }
+            catch (Exception ex) { ShowError(ex); }
             Reload();
         }
 
@@ -117,7 +131,8 @@ namespace JALDERO.PdfDirekt
         {
             var selected = ChooseImage("Initialen importieren");
             if (selected == null) return;
-            _service.ImportImage(selected, Path.GetFileNameWithoutExtension(selected), EditorAssetKind.Initials);
+            try { _service.ImportImage(selected, Path.GetFileNameWithoutExtension(selected), EditorAssetKind.Initials); }
+            catch (Exception ex) { ShowError(ex); }
             Reload();
         }
 
@@ -125,7 +140,8 @@ namespace JALDERO.PdfDirekt
         {
             var window = new SignatureCreateWindow { Owner = this };
             if (window.ShowDialog() != true || string.IsNullOrWhiteSpace(window.SavedFilePath)) return;
-            _service.ImportImage(window.SavedFilePath, "Meine Unterschrift", EditorAssetKind.Signature);
+            try { _service.ImportImage(window.SavedFilePath, "Meine Unterschrift", EditorAssetKind.Signature); }
+            catch (Exception ex) { ShowError(ex); }
             try { File.Delete(window.SavedFilePath); } catch { }
             Reload();
         }
@@ -134,7 +150,8 @@ namespace JALDERO.PdfDirekt
         {
             var selected = LibraryTabs.SelectedIndex == 0 ? StampList.SelectedItem as EditorAsset : SignatureList.SelectedItem as EditorAsset;
             if (selected == null || selected.IsBuiltIn) return;
-            _service.Delete(selected);
+            try { _service.Delete(selected); }
+            catch (Exception ex) { ShowError(ex); }
             Reload();
         }
 
@@ -164,6 +181,9 @@ namespace JALDERO.PdfDirekt
                 DialogResult = true;
             }
         }
+
+        private void ShowError(Exception ex) =>
+            MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
 
         private void Close_Click(object sender, RoutedEventArgs e)
         {

@@ -87,6 +87,13 @@ public class EditorTests
         Assert.DoesNotContain(library.LoadAll(), a => a.Id == asset.Id);
         Assert.False(File.Exists(stored.FilePath));
         Assert.Equal(6, library.LoadAll().Count(a => a.IsBuiltIn && !string.IsNullOrEmpty(a.BuiltInText)));
+
+        // A damaged index is reported and kept, not overwritten by the next import.
+        var index = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CALNOREX", "JALDERO PDF Direkt", "EditorAssets", "assets.json");
+        File.WriteAllText(index, "[{ beschädigt");
+        Assert.Throws<InvalidDataException>(() => library.ImportImage(edited, "Zweites Logo", EditorAssetKind.Stamp));
+        Assert.Equal("[{ beschädigt", File.ReadAllText(index));
+        File.Delete(index);
     }
 
     [Fact]
