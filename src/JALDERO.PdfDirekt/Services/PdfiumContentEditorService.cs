@@ -18,7 +18,10 @@ public sealed class PdfiumContentEditorService
         {
             try
             {
-                EnsureInitialized();
+                lock (Sync)
+                {
+                    EnsureInitialized();
+                }
                 return true;
             }
             catch (DllNotFoundException)
