@@ -22,7 +22,10 @@ namespace JALDERO.PdfDirekt
             foreach (var path in files.Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 try { Documents.Add(_pdf.ReadSource(path)); }
-                catch { }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(Path.GetFileName(path) + ": " + ex.Message, "JALDERO PDF Direkt", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
             }
 
             if (Documents.Count > 0)
