@@ -98,7 +98,7 @@ namespace JALDERO.PdfDirekt
                 return;
             }
 
-            var pdfFiles = request.Files.Where(f => string.Equals(System.IO.Path.GetExtension(f), ".pdf", System.StringComparison.OrdinalIgnoreCase)).ToArray();
+            var pdfFiles = request.Files.Where(f => string.Equals(Path.GetExtension(f), ".pdf", StringComparison.OrdinalIgnoreCase)).ToArray();
             if (request.Action == "merge" && pdfFiles.Length == request.Files.Count && pdfFiles.Length >= 2)
             {
                 var quickMerge = new QuickMergeWindow(pdfFiles);
@@ -115,7 +115,7 @@ namespace JALDERO.PdfDirekt
                 mainWindow.HandleLaunchRequestAsync(request);
         }
 
-        private static string GetRequestedAction(System.Collections.Generic.IReadOnlyList<string> args)
+        private static string GetRequestedAction(IReadOnlyList<string> args)
         {
             for (var i = 0; i + 1 < args.Count; i++)
             {
@@ -128,7 +128,7 @@ namespace JALDERO.PdfDirekt
 
         private static bool RunDirectShellAction(ShellLaunchRequest request)
         {
-            var pdfFiles = request.Files.Where(f => string.Equals(System.IO.Path.GetExtension(f), ".pdf", StringComparison.OrdinalIgnoreCase)).ToArray();
+            var pdfFiles = request.Files.Where(f => string.Equals(Path.GetExtension(f), ".pdf", StringComparison.OrdinalIgnoreCase)).ToArray();
             if (pdfFiles.Length == 0)
                 return false;
 
@@ -140,7 +140,7 @@ namespace JALDERO.PdfDirekt
                     var totalPages = 0;
                     foreach (var file in pdfFiles)
                     {
-                        var outputFolder = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(file), System.IO.Path.GetFileNameWithoutExtension(file) + "_Seiten");
+                        var outputFolder = Path.Combine(Path.GetDirectoryName(file), Path.GetFileNameWithoutExtension(file) + "_Seiten");
                         totalPages += documentService.SplitIntoSinglePages(file, outputFolder).Count;
                     }
 
@@ -160,9 +160,9 @@ namespace JALDERO.PdfDirekt
                     foreach (var page in pages)
                         page.RotationDelta = rotationDelta;
 
-                    var directory = System.IO.Path.GetDirectoryName(file);
+                    var directory = Path.GetDirectoryName(file);
                     var suffix = rotationDelta < 0 ? "_gedreht_links" : "_gedreht_rechts";
-                    var destination = System.IO.Path.Combine(directory, System.IO.Path.GetFileNameWithoutExtension(file) + suffix + ".pdf");
+                    var destination = Path.Combine(directory, Path.GetFileNameWithoutExtension(file) + suffix + ".pdf");
                     documentService.SavePages(pages, destination);
                 }
 

@@ -31,7 +31,7 @@ public partial class LicenseWindow : Window
             EmailBox.Text = snapshot.State.Email;
     }
 
-    private async System.Threading.Tasks.Task LoadPricingAsync()
+    private async Task LoadPricingAsync()
     {
         PricingStatusText.Text = "Preise werden von fahriglabs.de geladen …";
         try

@@ -112,7 +112,7 @@ namespace JALDERO.PdfDirekt
             var main = new MainWindow();
             Application.Current.MainWindow = main;
             main.Show();
-            _ = main.HandleLaunchRequestAsync(new JALDERO.PdfDirekt.Models.ShellLaunchRequest("organize", Documents.Select(d => d.FullPath).ToArray()));
+            _ = main.HandleLaunchRequestAsync(new ShellLaunchRequest("organize", Documents.Select(d => d.FullPath).ToArray()));
             Close();
         }
     }

@@ -42,7 +42,7 @@ namespace JALDERO.PdfDirekt
             SignatureCanvas.UpdateLayout();
             var width = Math.Max(1, (int)Math.Ceiling(SignatureCanvas.ActualWidth));
             var height = Math.Max(1, (int)Math.Ceiling(SignatureCanvas.ActualHeight));
-            var rendered = new RenderTargetBitmap(width, height, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+            var rendered = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
             rendered.Render(SignatureCanvas);
 
             var bounds = SignatureCanvas.Strokes.GetBounds();

@@ -79,9 +79,9 @@ namespace JALDERO.PdfDirekt
         private void RefreshPreview()
         {
             PreviewImage.Source = _current;
-            double millimeter = _current.PixelWidth / System.Math.Max(1, _current.DpiX) * 25.4;
-            double heightMillimeter = _current.PixelHeight / System.Math.Max(1, _current.DpiY) * 25.4;
-            ImageInfoText.Text = $"{_current.PixelWidth} × {_current.PixelHeight} px · {_current.DpiX:0} dpi · ca. {millimeter:0.#} × {heightMillimeter:0.#} mm bei Originalauflösung";
+            double widthMillimeter = _current.PixelWidth / Math.Max(1, _current.DpiX) * 25.4;
+            double heightMillimeter = _current.PixelHeight / Math.Max(1, _current.DpiY) * 25.4;
+            ImageInfoText.Text = $"{_current.PixelWidth} × {_current.PixelHeight} px · {_current.DpiX:0} dpi · ca. {widthMillimeter:0.#} × {heightMillimeter:0.#} mm bei Originalauflösung";
         }
     }
 }

@@ -43,7 +43,7 @@ namespace JALDERO.PdfDirekt
                 var installer = await _updates.DownloadAndVerifyAsync(_available, progress);
                 StatusText.Text = "Update geprüft. Installer wird gestartet …";
                 UpdateService.LaunchInstaller(installer);
-                System.Windows.Application.Current.Shutdown();
+                Application.Current.Shutdown();
             }
             catch (Exception ex)
             {

@@ -1,6 +1,3 @@
-using System.Windows;
-using System.Windows.Media.Effects;
-
 namespace JALDERO.PdfDirekt.Services;
 
 public enum AppThemeMode

@@ -94,9 +94,9 @@ public sealed class PdfDocumentService
 
         // Sehr große Bilder werden auf eine Seitengröße von höchstens 2000 Punkt begrenzt; das Seitenverhältnis bleibt erhalten.
         var imageMaxPoints = 2000d;
-        var imageCompression = Math.Min(1.0, imageMaxPoints / Math.Max(width, height));
-        width *= imageCompression;
-        height *= imageCompression;
+        var imageScale = Math.Min(1.0, imageMaxPoints / Math.Max(width, height));
+        width *= imageScale;
+        height *= imageScale;
         var page = doc.AddPage();
         page.Width = XUnit.FromPoint(width);
         page.Height = XUnit.FromPoint(height);
@@ -326,13 +326,13 @@ public sealed class PdfDocumentService
                             gfx.DrawString(text.Text.Trim(), font, TextBrush(text.Color), new XRect(x, y, w, h), format);
                         }
                         break;
-                    case PdfImageOverlay i when File.Exists(i.ImagePath):
-                        using (var image = LoadImage(i.ImagePath))
+                    case PdfImageOverlay imageOverlay when File.Exists(imageOverlay.ImagePath):
+                        using (var image = LoadImage(imageOverlay.ImagePath))
                         {
                             // Signatur, Initialen und Stempel werden mit erhaltenem Seitenverhältnis zentriert eingepasst.
-                            if (string.Equals(i.AssetKind, "Stempel", StringComparison.OrdinalIgnoreCase)
-                                || string.Equals(i.AssetKind, "Unterschrift", StringComparison.OrdinalIgnoreCase)
-                                || string.Equals(i.AssetKind, "Initialen", StringComparison.OrdinalIgnoreCase))
+                            if (string.Equals(imageOverlay.AssetKind, "Stempel", StringComparison.OrdinalIgnoreCase)
+                                || string.Equals(imageOverlay.AssetKind, "Unterschrift", StringComparison.OrdinalIgnoreCase)
+                                || string.Equals(imageOverlay.AssetKind, "Initialen", StringComparison.OrdinalIgnoreCase))
                             {
                                 var imageWidth = image.PointWidth > 0 ? image.PointWidth : image.PixelWidth;
                                 var imageHeight = image.PointHeight > 0 ? image.PointHeight : image.PixelHeight;

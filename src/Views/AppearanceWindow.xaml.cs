@@ -39,8 +39,8 @@ namespace JALDERO.PdfDirekt
                     Padding = new Thickness(7),
                     Background = new SolidColorBrush(color),
                     Foreground = Brushes.White,
-                    BorderThickness = new Thickness(string.Equals(accent.Name, _working.AccentName, System.StringComparison.OrdinalIgnoreCase) ? 3 : 1),
-                    BorderBrush = string.Equals(accent.Name, _working.AccentName, System.StringComparison.OrdinalIgnoreCase) ? Brushes.White : new SolidColorBrush(color),
+                    BorderThickness = new Thickness(string.Equals(accent.Name, _working.AccentName, StringComparison.OrdinalIgnoreCase) ? 3 : 1),
+                    BorderBrush = string.Equals(accent.Name, _working.AccentName, StringComparison.OrdinalIgnoreCase) ? Brushes.White : new SolidColorBrush(color),
                     Content = accent.Name
                 };
                 button.Click += Accent_Click;
@@ -59,7 +59,7 @@ namespace JALDERO.PdfDirekt
         private void ThemeModeBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (!IsLoaded || !(ThemeModeBox.SelectedItem is ComboBoxItem item) || !(item.Tag is string tag)) return;
-            if (System.Enum.TryParse<AppThemeMode>(tag, out var mode))
+            if (Enum.TryParse<AppThemeMode>(tag, out var mode))
             {
                 _working.Mode = mode;
                 ApplyPreview();
@@ -86,7 +86,7 @@ namespace JALDERO.PdfDirekt
             DialogResult = false;
         }
 
-        protected override void OnClosed(System.EventArgs e)
+        protected override void OnClosed(EventArgs e)
         {
             if (DialogResult != true)
                 ThemeService.Apply(Application.Current, _original, false);
@@ -97,7 +97,7 @@ namespace JALDERO.PdfDirekt
         {
             foreach (var item in ThemeModeBox.Items.OfType<ComboBoxItem>())
             {
-                if (string.Equals(item.Tag as string, mode.ToString(), System.StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(item.Tag as string, mode.ToString(), StringComparison.OrdinalIgnoreCase))
                 {
                     ThemeModeBox.SelectedItem = item;
                     return;
